@@ -1,0 +1,7 @@
+namespace Archive
+{
+	public class CustomerDao
+	{
+		public object GetAll() => null;
+	}
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Shop.Data
+{
+	public class CustomerDao
+	{
+		public object GetAll() => null;
+	}
+}
