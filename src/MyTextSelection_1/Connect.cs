@@ -116,7 +116,7 @@ namespace MyTextSelection
 							strTextArray = strText.Split(' ');
 							foreach(string strItem in strTextArray)
 							{
-								if(strItem.ToLower().IndexOf("typename=")>=0)
+								if(strItem.ToLower().Trim().IndexOf("typename=")==0)
 									typeName = strItem.Substring(strItem.IndexOf("=")+2,strItem.LastIndexOf("\"")-strItem.IndexOf("=")-2).Trim(' ','"','\'');
 								if(strItem.ToLower().IndexOf("selectmethod=")>=0)
 									functionName = strItem.Substring(strItem.IndexOf("=")+2,strItem.LastIndexOf("\"")-strItem.IndexOf("=")-2).Trim(' ','"','\'');
@@ -132,7 +132,7 @@ namespace MyTextSelection
 						}
 						else
 						{
-							typeName = objTextSelection.Text;
+							typeName = objTextSelection.Text.Trim();
 							functionName = "";
 						}
 							
@@ -197,6 +197,8 @@ namespace MyTextSelection
 			ProjectItem prj = null;
 			if(prjItem!=null && (prjItem.Name.ToLower().EndsWith(".cs")||prjItem.Name.ToLower().EndsWith(".vb")) && prjItem.Name.IndexOf("Assembly")==-1)
 			{
+				// A window the user already has open is left open, with its unsaved edits.
+				bool wasOpen = prjItem.get_IsOpen();
 				Window objWindow = prjItem.Open("{7651A701-06E5-11D1-8EBD-00A0C90F26EA}");
 				FileCodeModel prjItemModel = (FileCodeModel)prjItem.FileCodeModel;
 				if(prjItemModel==null)
@@ -221,7 +223,7 @@ namespace MyTextSelection
 									if(name.LastIndexOf(".")>=0)
 										strName = name.Substring(name.LastIndexOf(".")+1);
 
-									if(strName.ToLower().IndexOf(codeElementClass.Name.ToLower())>=0)
+									if(strName.ToLower()==codeElementClass.Name.ToLower())
 									{
 										prj = prjItem;
 										break;
@@ -235,7 +237,7 @@ namespace MyTextSelection
 						if(name.LastIndexOf(".")>=0)
 							strName = name.Substring(name.LastIndexOf(".")+1);
 						
-						if(strName.ToLower().IndexOf(objCodeElement.Name.ToLower())>=0)
+						if(strName.ToLower()==objCodeElement.Name.ToLower())
 						{
 							prj = prjItem;
 							break;
@@ -243,7 +245,8 @@ namespace MyTextSelection
 					}
 				}
 
-				objWindow.Close(vsSaveChanges.vsSaveChangesNo);
+				if(!wasOpen)
+					objWindow.Close(vsSaveChanges.vsSaveChangesNo);
 
 			}
 

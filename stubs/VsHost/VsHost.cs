@@ -80,7 +80,8 @@ namespace VsHost
 				FileCodeModel = Element.Read(File.ReadAllText(path));
 		}
 
-		public Doc Open(string viewKind) => new Doc(path);
+		public Doc Open(string viewKind) => Host.Vs.Docs.ContainsKey(path) ? Host.Vs.Docs[path] : new Doc(path);
+		public bool get_IsOpen(string viewKind) => Host.Vs.Docs.ContainsKey(path);
 	}
 
 	// FileCodeModel or CodeElement
@@ -113,9 +114,12 @@ namespace VsHost
 		public string Name, All;
 		public int Anchor, Active;
 		public bool Visible;
+		string path;
 
 		public Doc(string path)
 		{
+			this.path = path;
+			Host.Vs.Docs[path] = this;
 			Name = Path.GetFileName(path);
 			All = File.ReadAllText(path).Replace("\r\n", "\n");
 		}
@@ -127,9 +131,7 @@ namespace VsHost
 		public Point BottomPoint => new Point(All, Math.Max(Anchor, Active));
 		public void Activate() => Host.Vs.ActiveDocument = this;
 
-		public void Close(object save)
-		{
-		}
+		public void Close(object save) => Host.Vs.Docs.Remove(path);
 	}
 
 	// VirtualPoint or EditPoint
@@ -230,6 +232,7 @@ namespace VsHost
 		public Doc ActiveDocument;
 		public Items Solution;
 		public Finder Find = new Finder();
+		public Dictionary<string, Doc> Docs = new Dictionary<string, Doc>();
 		public object Commands;
 		Dictionary<string, object> commands = new Dictionary<string, object>();
 

@@ -5,3 +5,9 @@ namespace Archive
 		public object GetAll() => null;
 	}
 }
+namespace Shop.Data
+{
+	public class Customer
+	{
+	}
+}
