@@ -48,7 +48,7 @@ namespace MyTextSelection
 			{
 				if(commandName == "MyTextSelection.Connect.MyTextSelection")
 				{
-					status = (vsCommandStatus)vsCommandStatus.vsCommandStatusEnabled | vsCommandStatus.vsCommandStatusSupported;
+					status = vsCommandStatus.vsCommandStatusEnabled | vsCommandStatus.vsCommandStatusSupported;
 					return;
 				}
 			}
@@ -165,7 +165,7 @@ namespace MyTextSelection
 						if(prjItem!=null)
 						{
 						
-							Window objWindow = prjItem.Open("{7651A701-06E5-11D1-8EBD-00A0C90F26EA}");
+							Window objWindow = prjItem.Open(Constants.vsViewKindCode);
 							objWindow.Activate();
 							objWindow.Visible = true;
 							if(!string.IsNullOrEmpty(functionName))
@@ -199,8 +199,8 @@ namespace MyTextSelection
 			{
 				// A window the user already has open is left open, with its unsaved edits.
 				bool wasOpen = prjItem.get_IsOpen();
-				Window objWindow = prjItem.Open("{7651A701-06E5-11D1-8EBD-00A0C90F26EA}");
-				FileCodeModel prjItemModel = (FileCodeModel)prjItem.FileCodeModel;
+				Window objWindow = prjItem.Open(Constants.vsViewKindCode);
+				FileCodeModel prjItemModel = prjItem.FileCodeModel;
 				if(prjItemModel==null)
 					return null;
 				CodeElements objElements = prjItemModel.CodeElements;
