@@ -73,8 +73,6 @@ namespace MyTextSelection
 
 						if (objTextSelection.Text == string.Empty)
  						{
-							EditPoint objEditPoint = objTextSelection.ActivePoint.CreateEditPoint();
-
 							EditPoint objEditPointTop = objTextSelection.TopPoint.CreateEditPoint();
 
 							EditPoint objEditPointBottom = objTextSelection.BottomPoint.CreateEditPoint();

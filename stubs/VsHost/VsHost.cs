@@ -126,7 +126,6 @@ namespace VsHost
 
 		public object Selection => Proxy.Of(typeof(TextSelection), this);
 		public string Text => All.Substring(Math.Min(Anchor, Active), Math.Abs(Active - Anchor));
-		public Point ActivePoint => new Point(All, Active);
 		public Point TopPoint => new Point(All, Math.Min(Anchor, Active));
 		public Point BottomPoint => new Point(All, Math.Max(Anchor, Active));
 		public void Activate() => Host.Vs.ActiveDocument = this;
